@@ -46,7 +46,9 @@ namespace Timeroverlay
         {
             // Both sides register the same message name, so they get the same message number,
             // which lets the broadcast reach the first instance.
-            PostMessage(HWND_BROADCAST, RegisterWindowMessage(ShowSettingsMessage), IntPtr.Zero, IntPtr.Zero);
+            // Where user32 is missing (Mono), the second copy just exits.
+            try { PostMessage(HWND_BROADCAST, RegisterWindowMessage(ShowSettingsMessage), IntPtr.Zero, IntPtr.Zero); }
+            catch (Exception) { }
         }
 
         internal readonly OverlayForm Overlay;
@@ -91,11 +93,15 @@ namespace Timeroverlay
             Overlay.RegisterHotkey(HotkeyMain, Keys.T);
             Overlay.RegisterHotkey(HotkeyStartPause, Keys.S);
             Overlay.RegisterHotkey(HotkeyReset, Keys.R);
-            Application.AddMessageFilter(new ShowFilter(RegisterWindowMessage(ShowSettingsMessage), () =>
+            try
             {
-                OverlayShown = true;
-                ShowSettings();
-            }));
+                Application.AddMessageFilter(new ShowFilter(RegisterWindowMessage(ShowSettingsMessage), () =>
+                {
+                    OverlayShown = true;
+                    ShowSettings();
+                }));
+            }
+            catch (Exception) { }
 
             // Only one remote source stays connected: connecting either client disconnects the
             // other.

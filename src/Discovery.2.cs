@@ -12,47 +12,6 @@ namespace Timeroverlay {
   // Netz wird durchsucht, Treffer werden über ihren Versionsendpunkt bestätigt. So braucht
   // man die Adresse vom Bühnen-PC nicht abzutippen.
   internal static partial class Discovery {
-    static uint ToUInt(System.Net.IPAddress a) {
-      var b = a.GetAddressBytes();
-      // Builds a big-endian value, so the first octet becomes the highest byte and masks can be
-      // applied with plain bit operations.
-      return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3];
-    }
-    public static string IpString(uint v) { return (v >> 24 & 255) + "." + (v >> 16 & 255) + "." + (v >> 8 & 255) + "." + (v & 255); }
-    // (Schnittstelle, Adresse, Subnetzmaske) je angeschlossenem IPv4-Netz — Loopback-
-    // und Tunnel-Adapter werden übersprungen.
-    public static System.Collections.Generic.List<Tuple<string, uint, uint>> LocalIPv4() {
-      var outL = new System.Collections.Generic.List<Tuple<string, uint, uint>>();
-      try {
-        foreach (var ni in NetworkInterface.GetAllNetworkInterfaces()) {
-          if (ni.OperationalStatus != OperationalStatus.Up) continue;
-          if (ni.NetworkInterfaceType == NetworkInterfaceType.Loopback || ni.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
-          foreach (var ua in ni.GetIPProperties().UnicastAddresses) {
-            if (ua.Address.AddressFamily != AddressFamily.InterNetwork || ua.IPv4Mask == null) continue;  // kein IPv4/keine Maske
-            uint ip = ToUInt(ua.Address); uint mask = ToUInt(ua.IPv4Mask);
-            // 169.254.x.x addresses have no DHCP network behind them, and a zero mask would make
-            // the whole address space a single network.
-            if ((ip >> 16) == 0xA9FE || mask == 0) continue;  // 169.254.x Link-Local, Maske 0
-            outL.Add(Tuple.Create(ni.Name, ip, mask));
-          }
-        }
-      } catch (System.Exception) {}
-      return outL;
-    }
-    public class Result { public System.Collections.Generic.List<OntimeServer> Servers = new System.Collections.Generic.List<OntimeServer>(); public System.Collections.Generic.List<StagetimerDesktop> Stagetimers = new System.Collections.Generic.List<StagetimerDesktop>(); public string Info = string.Empty; }
-
-    // Offener Port?
-    public static async Task<bool> PortOpen(string host, int port, int ms) {
-      try {
-        using (var tcp = new TcpClient()) {
-          var t = tcp.ConnectAsync(host, port);
-          // On timeout the pending connect is abandoned and the client is disposed, which ends it.
-          if (await Task.WhenAny(t, Task.Delay(ms)) != t) return false;
-          return tcp.Connected;
-        }
-      } catch (System.Exception) { return false; }
-    }
-
     // Port offen → HTTP-Request.
     static async Task<OntimeServer> ScanOntime(string host, int port) {
       if (!await PortOpen(host, port, 600)) return null;
@@ -63,22 +22,6 @@ namespace Timeroverlay {
     static async Task<StagetimerDesktop> ScanStagetimer(string host, int port) {
       if (!await PortOpen(host, port, 600)) return null;
       return await ProbeStagetimer(host, port, Http.Scan);
-    }
-
-    // Antwortet dort ein Ontime-Server? /api/version → { payload: ... };
-    // sonst (ontime1) /ontime/info prüfen.
-    public static async Task<OntimeServer> Probe(string host, int port, HttpClient c) {
-      var r = await Http.Get(c, "http://" + host + ":" + port + "/api/version");
-      var j = r.Item1 == null ? null : Json.Parse(r.Item1);
-      var payload = Json.Str(j, "payload");
-      if (payload != null) return new OntimeServer { Host = host, Port = port, V1 = false, Version = payload };
-      // Without a payload the second request is tried only when the version call itself did not
-      // fail.
-      if (!r.Item2) return null;  // nichts/Fehler dort
-      r = await Http.Get(c, "http://" + host + ":" + port + "/ontime/info");
-      if (r.Item1 != null && Json.Num(Json.Parse(r.Item1), "serverPort") != null)
-        return new OntimeServer { Host = host, Port = port, V1 = true, Version = "1.x" };
-      return null;
     }
 
     // Alle Adressen in allen angeschlossenen Netzen + auf dieser Maschine (nach Ontime
@@ -123,6 +66,8 @@ namespace Timeroverlay {
         servers.Stagetimers.AddRange(sjobs.Select(t => t.Result).Where(s => s != null));
       }
       progress(1.0);
+      servers.Servers.Sort((a, b) => CompareHosts(a.Host, b.Host));
+      servers.Stagetimers.Sort((a, b) => CompareHosts(a.Host, b.Host));
       servers.Info = string.Join("\n", netInfo) + "\n" + L10n.T("%d Adressen geprüft, %d Ontime gefunden", new object[] { hostSet.Count, servers.Servers.Count })
         + (servers.Stagetimers.Count > 0 ? ", " + L10n.T("%d Stagetimer gefunden", new object[] { servers.Stagetimers.Count }) : string.Empty);
       return servers;

@@ -18,7 +18,7 @@ namespace Timeroverlay
 {
     // Scans the local IPv4 subnet(s) (parallel TCP connect probes,
     // throttled) for Ontime / stagetimer-desktop servers.
-    internal static class Discovery
+    internal static partial class Discovery
     {
         /// <summary>
         /// Each batch of up to this many probe tasks must finish before the next batch starts, so
@@ -116,62 +116,6 @@ namespace Timeroverlay
                 return new StagetimerDesktop { Host = host, Port = port };
             }
             catch (Exception) { return null; }
-        }
-
-        public static async Task<Result> Scan(int port, int stagetimerPort, Action<double> progress, CancellationToken ct)
-        {
-            var res = new Result();
-            var nets = LocalIPv4();
-            List<string> hosts = new List<string>(), checkedHosts = new List<string>();
-            foreach (var n in nets)
-            {
-                uint near = n.Item2 & 0xFFFFFF00u; // /24 around own IP
-                hosts.Add(IpString(near + 1));
-                // 0xfe equals 254 and offset 1 was already added, so the Contains check keeps
-                // these once, giving eight hosts per subnet.
-                foreach (uint off in new uint[] { 1, 2, 254, 10, 20, 50, 100, 200, 0xfe }) { var h = IpString(near + off); if (!hosts.Contains(h)) hosts.Add(h); }
-                checkedHosts.Add(IpString(near));
-            }
-            // Every host gets two probes, one per port, so total counts work items, not hosts.
-            int total = hosts.Count * 2; int done = 0;
-            using (var client = new HttpClient())
-            {
-                Func<Tuple<string, bool>, Task<object>> probe = async j =>
-                {
-                    if (ct.IsCancellationRequested) return null;
-                    // True selects the Ontime port probe and false the stagetimer port; a closed
-                    // port or cancellation yields null.
-                    if (j.Item2) { if (await PortOpen(j.Item1, port, 600)) return (object)await Probe(j.Item1, port, client); return null; }
-                    if (await PortOpen(j.Item1, stagetimerPort, 600)) return (object)await ProbeStagetimer(j.Item1, stagetimerPort, client);
-                    return null;
-                };
-                var work = new List<Tuple<string, bool>>();
-                for (int i = 0; i < hosts.Count; i++)
-                {
-                    work.Add(Tuple.Create(hosts[i], true));
-                    work.Add(Tuple.Create(hosts[i], false));
-                }
-                var jobs = new List<Task<object>>();
-                // throttle: limit parallel probes
-                int idx = 0;
-                while (idx < work.Count && !ct.IsCancellationRequested)
-                {
-                    int batch = Math.Min(MaxConcurrentProbes, work.Count - idx);
-                    var slice = new List<Task<object>>(); foreach (var w in work.GetRange(idx, batch)) slice.Add(probe(w));
-                    jobs.AddRange(slice);
-                    // Awaiting the whole slice keeps at most MaxConcurrentProbes running, and
-                    // cancellation is only noticed between slices or when a probe starts.
-                    await Task.WhenAll(slice);
-                    idx += batch;
-                    done += batch; if (progress != null) progress((double)done / total);
-                }
-                // A host can appear more than once in the list, so only the first server of each
-                // kind per host, in work order, is kept.
-                foreach (var j in jobs) { var o = await j; if (o is OntimeServer svr) { if (res.Servers.FindAll(x => x.Host == svr.Host).Count == 0) res.Servers.Add(svr); } else if (o is StagetimerDesktop st) { if (res.Stagetimers.FindAll(x => x.Host == st.Host).Count == 0) res.Stagetimers.Add(st); } }
-            }
-            res.Servers.Sort(delegate(OntimeServer a, OntimeServer b) { return CompareHosts(a.Host, b.Host); });
-            res.Stagetimers.Sort(delegate(StagetimerDesktop a, StagetimerDesktop b) { return CompareHosts(a.Host, b.Host); });
-            return res;
         }
     }
 }

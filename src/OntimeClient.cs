@@ -76,6 +76,9 @@ namespace Timeroverlay {
                     // check a late result could still connect.
                     if (cts.IsCancellationRequested) break;
                     if (s != null) { Connect(s); break; }
+                    // Not at its address: the network is scanned once, in case it moved.
+                    await ScanOnce(true, false, cts.Token);
+                    if (cts.IsCancellationRequested) break;
                     Status = L10n.T("%@ nicht erreichbar – neuer Versuch alle 30 s. Suchen in den Einstellungen oder im Menü", host);
                     // The wait takes the token, so cancelling ends it at once instead of after up
                     // to 30 s.
@@ -84,7 +87,7 @@ namespace Timeroverlay {
             });
         }
 
-        public void Search(bool autoConnect, bool offerChoice) {
+        public void Search(bool autoConnect = false, bool offerChoice = false) {
             Cancel(ref scanCts);
             CancellationTokenSource cts = scanCts = new CancellationTokenSource();
             // The token comes from the local source, so a later Search or Connect cancels this

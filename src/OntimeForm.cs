@@ -70,6 +70,9 @@ namespace Timeroverlay
         {
             base.OnShown(e);
             refresh.Start();
+            // The search starts by itself only when no server is connected and no scan is already
+            // running, so reopening the form does not restart a scan.
+            if (model.Server == null && !model.Scanning) model.Search(true);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

@@ -14,6 +14,8 @@ namespace Timeroverlay {
     /// </summary>
     class StagetimerClient {
         public const string CloudBase = "https://api.stagetimer.io/v1";
+        /// <summary>Port the network scan probes for a stagetimer desktop app.</summary>
+        public const int DesktopPort = 6600;
 
         public Action OnConnected;
 
@@ -110,6 +112,7 @@ namespace Timeroverlay {
             CancellationTokenSource c = cts = new CancellationTokenSource();
             Connecting = true;
             Connected  = false;
+            apiBase    = string.Empty;
             Status     = L10n.T("Verbinde mit Stagetimer …");
             OntimeClient.Run(() => PollLoop(c.Token));
         }
@@ -147,6 +150,22 @@ namespace Timeroverlay {
             int misses = 0;
             int tick   = 0;
             while (!ct.IsCancellationRequested) {
+                // The first candidate base whose get_status answers with JSON is kept until the
+                // next Connect; while none does, the first one's answer counts as a miss.
+                if (apiBase.Length == 0) {
+                    Tuple<Dictionary<string, object>, string> first = null;
+                    foreach (string b in Candidates()) {
+                        Tuple<Dictionary<string, object>, string> p = await Get("get_status", b).ConfigureAwait(false);
+                        if (p.Item1 != null) { apiBase = b; break; }
+                        if (first == null) first = p;
+                    }
+                    if (ct.IsCancellationRequested) break;
+                    if (apiBase.Length == 0) {
+                        if (++misses >= 3) { Connected = false; Status = L10n.T("Stagetimer: %@", first.Item2); }
+                        await Task.Delay(1500).ConfigureAwait(false);
+                        continue;
+                    }
+                }
                 // The message has to be looked up in "messages"; get_status
                 // carries the timer while it runs but not the text around it.
                 if (tick % 2 == 0) {
