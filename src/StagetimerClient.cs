@@ -115,6 +115,10 @@ namespace Timeroverlay {
             apiBase    = string.Empty;
             Status     = L10n.T("Verbinde mit Stagetimer …");
             OntimeClient.Run(() => PollLoop(c.Token));
+            // As with Ontime, the source follows the last connection.
+            Enabled = true;
+            Prefs.Set("timerSource", "stagetimer");
+            if (OnConnected != null) OnConnected();
         }
 
         public string Status = L10n.T("Nicht verbunden");

@@ -3,7 +3,7 @@
 127.0.0.1 that keeps one room with one timer and its messages on its own clock. It answers the
 desktop probe /v1/time/focused and the v1 calls StagetimerClient makes (get_status,
 get_all_messages, get_timer), each with room_id in the query and the key in X-API-Key: a wrong key
-gives 401, an unknown room 404. Times are Unix milliseconds on the server's clock.
+gives 401 on every path, an unknown room or path 404. Times are Unix milliseconds on the server's clock.
 
 Control calls change the state: /v1/start, /v1/pause and /v1/show_message?text=... (an empty text
 hides the message); they take the same room_id and key.
@@ -79,10 +79,10 @@ def main():
                 st = room.status()
                 left = st["finish"] - (st["server_time"] if st["running"] else st["pause"])
                 return self.reply(200, {"current": left, "running": st["running"]})
-            if not path.startswith("/v1/"):
-                return self.reply(404, {"message": "not found"})
             if self.headers.get("X-API-Key") != args.key:
                 return self.reply(401, {"message": "invalid api key"})
+            if not path.startswith("/v1/"):
+                return self.reply(404, {"message": "not found"})
             if query.get("room_id", [""])[-1] != args.room:
                 return self.reply(404, {"message": "room not found"})
             call = path[len("/v1/"):]
