@@ -21,7 +21,7 @@ namespace Timeroverlay
         private const uint MOD_ALT = 1, MOD_CONTROL = 2, MOD_SHIFT = 4;
         private const uint WDA_NONE = 0, WDA_EXCLUDEFROMCAPTURE = 0x11;
         private const int Edge = 8;
-        private static readonly Size DefaultSize = new Size(420, 170);
+        private static readonly Size InitialSize = new Size(420, 170);
 
         [DllImport("user32.dll")]
         private static extern bool RegisterHotKey(IntPtr hwnd, int id, uint modifiers, uint key);
@@ -63,7 +63,7 @@ namespace Timeroverlay
                 Bounds = saved;
             else
             {
-                Size = DefaultSize;
+                Size = InitialSize;
                 MoveTo(Screen.PrimaryScreen);
             }
             ApplyOpacity();
@@ -106,7 +106,7 @@ namespace Timeroverlay
         public void ResetBounds()
         {
             Prefs.Set("overlayBounds", string.Empty);
-            Size = DefaultSize;
+            Size = InitialSize;
             MoveTo(Screen.FromRectangle(Bounds));
         }
 
