@@ -4,10 +4,8 @@
  * so callers can chain lookups without checks.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Web.Script.Serialization;
 
 namespace Timeroverlay
@@ -53,10 +51,7 @@ namespace Timeroverlay
 
         public static object[] Arr(Dictionary<string, object> o, string key)
         {
-            object v = Value(o, key);
-            if (v is object[]) return (object[])v;
-            IEnumerable list = v as IEnumerable;
-            return list == null || v is string || v is IDictionary ? null : list.Cast<object>().ToArray();
+            return Value(o, key) as object[];
         }
 
         private static object Value(Dictionary<string, object> o, string key)
