@@ -8,11 +8,11 @@ Control calls change the state: /api/start, /api/pause, /api/stop and
 /api/message?timer.text=...&timer.visible=true&timer.blink=false&secondary=...
 """
 import argparse
-import json
 import threading
 import time
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
+
+from json_http import JsonHandler, serve
 
 
 class Timer:
@@ -76,15 +76,7 @@ def main():
     args = ap.parse_args()
     timer = Timer(args.title, int(args.minutes * 60000))
 
-    class Handler(BaseHTTPRequestHandler):
-        def reply(self, code, body):
-            data = json.dumps(body).encode()
-            self.send_response(code)
-            self.send_header("Content-Type", "application/json")
-            self.send_header("Content-Length", str(len(data)))
-            self.end_headers()
-            self.wfile.write(data)
-
+    class Handler(JsonHandler):
         def do_GET(self):
             url = urlparse(self.path)
             path = url.path.rstrip("/")
@@ -106,10 +98,7 @@ def main():
                     return self.reply(200, {"payload": "success"})
             self.reply(404, {"error": "not found"})
 
-        def log_message(self, *a):
-            pass
-
-    ThreadingHTTPServer(("127.0.0.1", args.port), Handler).serve_forever()
+    serve(args.port, Handler)
 
 
 if __name__ == "__main__":

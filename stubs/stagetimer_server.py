@@ -9,11 +9,11 @@ Control calls change the state: /v1/start, /v1/pause and /v1/show_message?text=.
 hides the message); they take the same room_id and key.
 """
 import argparse
-import json
 import threading
 import time
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
+
+from json_http import JsonHandler, serve
 
 
 def now_ms():
@@ -62,15 +62,7 @@ def main():
     args = ap.parse_args()
     room = Room(args.timer_name, int(args.minutes * 60000))
 
-    class Handler(BaseHTTPRequestHandler):
-        def reply(self, code, body):
-            data = json.dumps(body).encode()
-            self.send_response(code)
-            self.send_header("Content-Type", "application/json")
-            self.send_header("Content-Length", str(len(data)))
-            self.end_headers()
-            self.wfile.write(data)
-
+    class Handler(JsonHandler):
         def do_GET(self):
             url = urlparse(self.path)
             path = url.path.rstrip("/")
@@ -100,10 +92,7 @@ def main():
                 return self.reply(200, {"ok": True})
             self.reply(404, {"message": "not found"})
 
-        def log_message(self, *a):
-            pass
-
-    ThreadingHTTPServer(("127.0.0.1", args.port), Handler).serve_forever()
+    serve(args.port, Handler)
 
 
 if __name__ == "__main__":
