@@ -100,9 +100,13 @@ namespace Timeroverlay {
             // Blank or null input does nothing and leaves Status unchanged.
             if (host.Length == 0) return;
             Status = L10n.T("Verbinde mit %@ …", host);
+            // The probe takes its own scanCts, so a later Search, Connect, Suspend or Disconnect
+            // cancels it and a late result connects nothing.
+            Cancel(ref scanCts); Scanning = false;
+            CancellationTokenSource cts = scanCts = new CancellationTokenSource();
             Run(async () => {
-                // This probe is not tied to scanCts, so it is not cancelled by a later Search.
                 OntimeServer s = await Discovery.Probe(host, Port, Http.Poll);
+                if (cts.IsCancellationRequested) return;
                 if (s != null) Connect(s); else Status = L10n.T("Kein Ontime unter %@:%d", host, Port);
             });
         }

@@ -29,6 +29,8 @@ namespace Timeroverlay
         /// Snapshot of model.Found as last put into the list; list row i is shown[i].
         /// </summary>
         List<OntimeServer> shown = new List<OntimeServer>();
+        /// <summary>The connected server as last marked in the list.</summary>
+        OntimeServer marked;
 
         public OntimeForm(OntimeClient model)
         {
@@ -89,12 +91,13 @@ namespace Timeroverlay
             search.Text = model.Scanning
                 ? L10n.T("Suche läuft …") : L10n.T("Netzwerk durchsuchen");
 
-            // The list is rebuilt only when the found servers differ from the snapshot, compared
-            // by OntimeServer equality. This keeps the user's selection from being cleared every
-            // 400 ms; the connected server gets a check mark.
-            if (!model.Found.SequenceEqual(shown))
+            // The list is rebuilt only when the found servers or the connected one differ from
+            // the snapshot, compared by OntimeServer equality. This keeps the user's selection
+            // from being cleared every 400 ms; the connected server gets a check mark.
+            if (!model.Found.SequenceEqual(shown) || !Equals(model.Server, marked))
             {
                 shown = model.Found.ToList();
+                marked = model.Server;
                 list.Items.Clear();
                 foreach (OntimeServer s in shown)
                     list.Items.Add(s.Label + (s.Equals(model.Server) ? "  \u2713" : ""));

@@ -214,6 +214,7 @@ namespace Timeroverlay
         private readonly Button search;
         private readonly Timer refresh = new Timer { Interval = 400 };
         private List<OntimeServer> shown = new List<OntimeServer>();
+        private OntimeServer marked;
 
         public OntimeForm(OntimeClient model)
         {
@@ -273,11 +274,13 @@ namespace Timeroverlay
             info.Text = model.ScanInfo;
             search.Enabled = !model.Scanning;
             search.Text = model.Scanning ? L10n.T("Suche läuft …") : L10n.T("Netzwerk durchsuchen");
-            // The list is rebuilt only when the found servers change, compared by OntimeServer
-            // equality. Rebuilding on every tick would clear the user's selection every 400 ms.
-            if (!model.Found.SequenceEqual(shown))
+            // The list is rebuilt only when the found servers or the connected one change, compared
+            // by OntimeServer equality. Rebuilding on every tick would clear the user's selection
+            // every 400 ms.
+            if (!model.Found.SequenceEqual(shown) || !Equals(model.Server, marked))
             {
                 shown = model.Found.ToList();
+                marked = model.Server;
                 list.Items.Clear();
                 foreach (var s in shown)
                     list.Items.Add(s.Label + (s.Equals(model.Server) ? "  ✓" : ""));

@@ -86,10 +86,10 @@ namespace Timeroverlay {
                     return Tuple.Create((Dictionary<string, object>)null,
                         L10n.T("abgelehnt — bitte API-Key prüfen"));
 
-                // Any status other than 404, 401 or 403 is accepted whenever the body parses as a
-                // JSON object; the status code only ends up in the message text.
+                // A JSON object is taken as state only with a success status; under any other
+                // status it is an error, and the status code ends up in the message text.
                 Dictionary<string, object> o = Json.Obj(body);
-                if (o != null) return Tuple.Create(o, L10n.T("HTTP %@", rs.StatusCode));
+                if (o != null) return Tuple.Create(rs.IsSuccessStatusCode ? o : null, L10n.T("HTTP %@", rs.StatusCode));
                 return Tuple.Create((Dictionary<string, object>)null,
                     string.IsNullOrEmpty(body) ? L10n.T("keine Antwort") : L10n.T("eine verschlüsselte Antwort"));
             }
@@ -244,6 +244,7 @@ namespace Timeroverlay {
             // Status changes only on the transition into connected, not on every successful poll.
             if (!Connected) {
                 Connected = true;
+                Connecting = false;
                 Status    = L10n.T("Verbunden mit %@", Server.Length == 0 ? "stagetimer.io" : Server);
             }
         }

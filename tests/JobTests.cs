@@ -67,10 +67,11 @@ namespace Timeroverlay.Tests
         {
             Gui.Run(() =>
             {
-                using (new Stub("stagetimer_server.py", 16601, "--room R1 --key K1 --timer-name Panel --minutes 5"))
+                const string room = "--room R1 --key K1 --timer-name Panel --minutes 5";
+                var c = new Controller();
+                try
                 {
-                    var c = new Controller();
-                    try
+                    using (new Stub("stagetimer_server.py", 16601, room))
                     {
                         c.Stagetimer.RoomID = "R1";
                         c.Stagetimer.ApiKey = "K1";
@@ -81,8 +82,13 @@ namespace Timeroverlay.Tests
                         Get("http://127.0.0.1:16601/v1/show_message?room_id=R1&text=Applause", "K1");
                         Assert.True(Gui.Until(() => c.Overlay.Display.Message == "Applause"));
                     }
-                    finally { Gui.Quit(c); }
+                    // Failed requests count as misses and the polling goes on, so the room is read
+                    // again once it answers.
+                    Assert.True(Gui.Until(() => !c.Stagetimer.Connected, 10000));
+                    using (new Stub("stagetimer_server.py", 16601, room))
+                        Assert.True(Gui.Until(() => c.Stagetimer.Connected, 10000), c.Stagetimer.Status);
                 }
+                finally { Gui.Quit(c); }
             });
         }
 
