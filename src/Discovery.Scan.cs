@@ -28,8 +28,8 @@ namespace Timeroverlay {
     // UND Stagetimer durchsucht).
     public static async Task<Result> Scan(int port, int stagetimerPort, Action<double> progress, CancellationToken ct) {
       var nets = LocalIPv4();
-      var hostSet = new System.Collections.Generic.List<string> { "127.0.0.1" };
-      var netInfo = new System.Collections.Generic.List<string>();
+      var hostSet = new List<string> { "127.0.0.1" };
+      var netInfo = new List<string>();
       foreach (var t in nets) {
         uint ip = t.Item2; uint mask = t.Item3 | 0xFFFFF000;  // höchstens /20 durchsuchen
         uint net = ip & mask; uint bcast = net | ~mask;
@@ -37,7 +37,7 @@ namespace Timeroverlay {
         // skipped.
         if (bcast <= net + 1) continue;  // keine Host-Adressen
         uint near = ip & 0xFFFFFF00;
-        var hostsInNet = new System.Collections.Generic.List<uint>();
+        var hostsInNet = new List<uint>();
         for (uint h = net + 1; h < bcast; h++) if (h != ip) hostsInNet.Add(h);  // eigene Adresse auslassen
         // Nachbarn im eigenen /24 zuerst
         hostSet.AddRange(hostsInNet.Where(h => (h & 0xFFFFFF00) == near).Concat(hostsInNet.Where(h => (h & 0xFFFFFF00) != near)).Select(IpString));
@@ -46,7 +46,7 @@ namespace Timeroverlay {
       // Overlapping interfaces can yield the same address twice; Distinct keeps the first
       // position, so the near-first order survives.
       hostSet = hostSet.Distinct().ToList();
-      if (nets.Count == 0) netInfo.Add(L10n.T("Kein Netzwerk gefunden – nur dieser PC wird geprüft", new object[0]));
+      if (nets.Count == 0) netInfo.Add(L10n.T("Kein Netzwerk gefunden – nur dieser PC wird geprüft"));
       var servers = new Result();
       int CONC = 128;  // Adressen je Durchgang
       for (int start = 0; start < hostSet.Count; start += CONC) {
@@ -68,8 +68,8 @@ namespace Timeroverlay {
       progress(1.0);
       servers.Servers.Sort((a, b) => CompareHosts(a.Host, b.Host));
       servers.Stagetimers.Sort((a, b) => CompareHosts(a.Host, b.Host));
-      servers.Info = string.Join("\n", netInfo) + "\n" + L10n.T("%d Adressen geprüft, %d Ontime gefunden", new object[] { hostSet.Count, servers.Servers.Count })
-        + (servers.Stagetimers.Count > 0 ? ", " + L10n.T("%d Stagetimer gefunden", new object[] { servers.Stagetimers.Count }) : string.Empty);
+      servers.Info = string.Join("\n", netInfo) + "\n" + L10n.T("%d Adressen geprüft, %d Ontime gefunden", hostSet.Count, servers.Servers.Count)
+        + (servers.Stagetimers.Count > 0 ? ", " + L10n.T("%d Stagetimer gefunden", servers.Stagetimers.Count) : string.Empty);
       return servers;
     }
   }
