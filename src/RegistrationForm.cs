@@ -21,8 +21,8 @@ namespace Timeroverlay
         /// The status and message labels are fields so that Refresh_ can rewrite their text and
         /// colour after every action.
         /// </summary>
-        private readonly Label status = UI.Text(string.Empty, false, 520);
-        private readonly Label message = UI.Text(string.Empty, true, 520);
+        private readonly Label status = UI.Text(string.Empty, false, UI.Wide);
+        private readonly Label message = UI.Text(string.Empty, true, UI.Wide);
         /// <summary>
         /// Holds the three numbered unlock steps as one control, so Refresh_ can hide them all at
         /// once.
@@ -56,11 +56,11 @@ namespace Timeroverlay
                     + "Die verbrauchte Zeit bleibt auch nach einem Neustart erhalten.")
                     + " " + L10n.T("Mit der Registrierung (%@) läuft die App ohne Einschränkungen und unbefristet. "
                     + "Die Lizenz gilt für bis zu 2 Computer (Mac oder Windows) und enthält Updates für 1 Jahr ab Kauf. "
-                    + "Apps für iOS und Android sind darin nicht enthalten und werden separat berechnet.", "5,00 €"), true, 520),
+                    + "Apps für iOS und Android sind darin nicht enthalten und werden separat berechnet.", "5,00 €"), true, UI.Wide),
                 UI.Group("1. Ihre Daten",
                     UI.Column(
-                        UI.Row(UI.Text("Name", false, 520), name),
-                        UI.Row(UI.Text("E-Mail", false, 520), email))),
+                        UI.Row(UI.Text("Name", false, UI.Wide), name),
+                        UI.Row(UI.Text("E-Mail", false, UI.Wide), email))),
                 UI.Group("2. Bezahlen und Daten senden",
                     UI.Column(
                         UI.Row(
@@ -68,11 +68,11 @@ namespace Timeroverlay
                             UI.Button("Registrierungsdaten senden", delegate { license.SendRegistration(); Refresh_(); })),
                         UI.Text(L10n.T("Bitte bei PayPal „%@“, Ihren Namen und Ihre E-Mail-Adresse angeben. Den Freischaltcode erhalten Sie per E-Mail.", "FENVAVIA.EU Timeroverlay")
                             + " " + L10n.T("📬 Die E-Mail mit dem Freischaltcode landet manchmal im Spam-Ordner – bitte auch dort nachsehen."),
-                            true, 520))),
+                            true, UI.Wide))),
                 UI.Group("3. Freischaltcode eingeben",
                     UI.Column(
                         UI.Row(code, UI.Button("Freischalten", delegate { license.Activate(code.Text); Refresh_(); })),
-                        UI.Row(UI.Text("Masterlizenz für Firmen und Veranstalter (1 Jahr, beliebig viele Computer):", false, 520), request)))
+                        UI.Row(UI.Text("Masterlizenz für Firmen und Veranstalter (1 Jahr, beliebig viele Computer):", false, UI.Wide), request)))
             );
 
             Control content = UI.Column(
