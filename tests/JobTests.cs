@@ -67,11 +67,11 @@ namespace Timeroverlay.Tests
         {
             Gui.Run(() =>
             {
-                const string room = "--room R1 --key K1 --timer-name Panel --minutes 5";
+                const string stubArgs = "--room R1 --key K1 --timer-name Panel --minutes 5";
                 var c = new Controller();
                 try
                 {
-                    using (new Stub("stagetimer_server.py", 16601, room))
+                    using (new Stub("stagetimer_server.py", 16601, stubArgs))
                     {
                         c.Stagetimer.RoomID = "R1";
                         c.Stagetimer.ApiKey = "K1";
@@ -85,7 +85,7 @@ namespace Timeroverlay.Tests
                     // Failed requests count as misses and the polling goes on, so the room is read
                     // again once it answers.
                     Assert.True(Gui.Until(() => !c.Stagetimer.Connected, 10000));
-                    using (new Stub("stagetimer_server.py", 16601, room))
+                    using (new Stub("stagetimer_server.py", 16601, stubArgs))
                         Assert.True(Gui.Until(() => c.Stagetimer.Connected, 10000), c.Stagetimer.Status);
                 }
                 finally { Gui.Quit(c); }
